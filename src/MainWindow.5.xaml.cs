@@ -24,7 +24,7 @@ public partial class MainWindow : Window
         if (success)
         {
             AddLog($"🔴 [{_currentMode}] [{TxtSelectedName.Text}] {qty}주 신규 매수 주문 완료!");
-            await RefreshDataAsync(bypassThrottle: true);
+            await RefreshDataAsync(force: true);
         }
         else
         {
@@ -64,7 +64,7 @@ public partial class MainWindow : Window
                 GridHoldings.ItemsSource = null;
                 GridHoldings.ItemsSource = _currentHoldings;
             }
-            await RefreshDataAsync(bypassThrottle: true);
+            await RefreshDataAsync(force: true);
         }
         else
         {
@@ -95,7 +95,7 @@ public partial class MainWindow : Window
             _currentHoldings?.Remove(myHold);
             GridHoldings.ItemsSource = null;
             GridHoldings.ItemsSource = _currentHoldings;
-            await RefreshDataAsync(bypassThrottle: true);
+            await RefreshDataAsync(force: true);
         }
         else
         {
@@ -315,7 +315,7 @@ public partial class MainWindow : Window
     {
         TxtChangelogCurrentVer.Text = "현재 버전: v1.0.45";
         ModalChangelog.Visibility = Visibility.Visible;
-        await LoadChangelogAsync();
+        await CheckAppUpdatesAndLoadChangelogsAsync();
     }
 
     // 📜 [v1.0.45 진화] 변경로그 모달 닫기 핸들러

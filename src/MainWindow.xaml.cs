@@ -49,7 +49,7 @@ namespace KiwoomAutoTraderUI
         private readonly HashSet<string> _seenLogKeys = new HashSet<string>();
         private int _changeRateSortCycle = 0; // 0: Default, 1: Descending, 2: Ascending
         private Process? _pythonBackendProcess;
-        private readonly Dictionary<string, (DateTime Timestamp, List<CandleItem> Candles)> _uiCandleCache = new Dictionary<string, (DateTime, List<CandleItem>)>();
+        private readonly Dictionary<string, (DateTime UpdatedAt, List<CandleItem> Candles)> _uiCandleCache = new Dictionary<string, (DateTime, List<CandleItem>)>();
         private bool _isRefreshing = false;
 
         private string _currentUsername = ""; // 계정 미상 시 기본 DB 폴백

@@ -477,3 +477,147 @@ public class DailyTradeSummaryItem
     /// </summary>
     public string WinRateFormatted => $"{WinCount}승 {LossCount}패 ({WinRate:F0}%)";
 }
+
+public class StockQuote
+{
+    [JsonPropertyName("code")]
+    public string Code { get; set; } = "";
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = "";
+    [JsonPropertyName("price")]
+    public double Price { get; set; }
+    [JsonPropertyName("change_pct")]
+    public double ChangePct { get; set; }
+    [JsonPropertyName("volume")]
+    public long Volume { get; set; }
+
+    public string PriceFormatted => $"{Price:N0}원";
+    public string ChangeFormatted => $"{(ChangePct >= 0 ? "+" : "")}{ChangePct:F2}%";
+    public string ColorHex => ChangePct >= 0 ? "#EF4444" : "#3B82F6";
+}
+
+public class LogItem
+{
+    [JsonPropertyName("time")]
+    public string Time { get; set; } = "";
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = "";
+}
+
+public class NewsItem
+{
+    [JsonPropertyName("title")]
+    public string Title { get; set; } = "";
+    [JsonPropertyName("url")]
+    public string Url { get; set; } = "";
+}
+
+public class BotControlResponse
+{
+    [JsonPropertyName("is_running")]
+    public bool IsRunning { get; set; }
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = "";
+}
+
+public class HeartbeatResponse
+{
+    [JsonPropertyName("status")]
+    public string Status { get; set; } = "";
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = "";
+    [JsonPropertyName("tier")]
+    public string Tier { get; set; } = "";
+    [JsonPropertyName("remaining_days")]
+    public int RemainingDays { get; set; }
+    [JsonPropertyName("valid_until")]
+    public string ValidUntil { get; set; } = "";
+    [JsonPropertyName("added_days")]
+    public int AddedDays { get; set; }
+    [JsonPropertyName("extension_notice")]
+    public string ExtensionNotice { get; set; } = "";
+    [JsonPropertyName("latest_version")]
+    public string LatestVersion { get; set; } = "";
+    [JsonPropertyName("download_url")]
+    public string DownloadUrl { get; set; } = "";
+    [JsonPropertyName("latest_title")]
+    public string LatestTitle { get; set; } = "";
+    [JsonPropertyName("latest_desc")]
+    public string LatestDesc { get; set; } = "";
+}
+
+public class TradeAnalyticsResponse
+{
+    [JsonPropertyName("mode")]
+    public string Mode { get; set; } = "MOCK";
+    [JsonPropertyName("total_realized_profit")]
+    public double TotalRealizedProfit { get; set; }
+    [JsonPropertyName("total_profit_rate")]
+    public double TotalProfitRate { get; set; }
+    [JsonPropertyName("win_count")]
+    public int WinCount { get; set; }
+    [JsonPropertyName("loss_count")]
+    public int LossCount { get; set; }
+    [JsonPropertyName("win_rate")]
+    public double WinRate { get; set; }
+    [JsonPropertyName("profit_factor")]
+    public double ProfitFactor { get; set; }
+    [JsonPropertyName("avg_win")]
+    public double AvgWin { get; set; }
+    [JsonPropertyName("avg_loss")]
+    public double AvgLoss { get; set; }
+    [JsonPropertyName("best_trade")]
+    public BestWorstTradeInfo? BestTrade { get; set; }
+    [JsonPropertyName("worst_trade")]
+    public BestWorstTradeInfo? WorstTrade { get; set; }
+    [JsonPropertyName("journal")]
+    public List<TradeJournalItem> Journal { get; set; } = new();
+    [JsonPropertyName("daily_breakdown")]
+    public List<DailyTradeSummaryItem> DailyBreakdown { get; set; } = new();
+
+    public string TotalRealizedProfitFormatted => $"{(TotalRealizedProfit >= 0 ? "+" : "")}{TotalRealizedProfit:N0}원";
+    public string TotalProfitRateFormatted => $"{(TotalProfitRate >= 0 ? "+" : "")}{TotalProfitRate:F2}%";
+    public string ProfitColorHex => TotalRealizedProfit >= 0 ? "#EF4444" : "#3B82F6";
+    public string WinRateFormatted => $"{WinRate:F1}%";
+    public string WinLossRatioFormatted => $"{WinCount}승 {LossCount}패 (총 {WinCount + LossCount}건)";
+    public string ProfitFactorFormatted => $"{ProfitFactor:F2} : 1";
+    public string AvgWinFormatted => $"{AvgWin:N0}원";
+    public string AvgLossFormatted => $"{AvgLoss:N0}원";
+}
+
+public class OrderbookLevel
+{
+    [JsonPropertyName("price")]
+    public double Price { get; set; }
+    [JsonPropertyName("volume")]
+    public int Volume { get; set; }
+    [JsonPropertyName("rate")]
+    public int Rate { get; set; }
+}
+
+public class SectorStockItem
+{
+    [JsonPropertyName("code")]
+    public string Code { get; set; } = "";
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = "";
+    [JsonPropertyName("price")]
+    public double Price { get; set; }
+    [JsonPropertyName("change_pct")]
+    public double ChangePct { get; set; }
+}
+
+public class ChangelogItem
+{
+    public string Version { get; set; } = "";
+    public string Date { get; set; } = "";
+    public string Title { get; set; } = "";
+    public bool IsCurrent { get; set; }
+    public List<string> Changes { get; set; } = new();
+}
+
+public class UserSessionData
+{
+    public string Username { get; set; } = "";
+    public string Password { get; set; } = "";
+}
