@@ -94,6 +94,7 @@ namespace KiwoomAutoTraderUI
         public MainWindow()
         {
             InitializeComponent();
+            BuildLayout();
 
             _api = new ApiService();
             _timer = new DispatcherTimer();
