@@ -205,6 +205,7 @@ namespace KiwoomAutoTraderUI
         {
             try
             {
+                _ = UpdateAuthServerPingAsync();
                 string configDir = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "KiwoomAutoTrader");
                 string sessionPath = System.IO.Path.Combine(configDir, "user_session.json");
 
