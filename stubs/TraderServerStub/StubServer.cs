@@ -362,7 +362,7 @@ public static class StubServer
         var losses = trades.Where(j => !j.IsWin).ToList();
         double grossWin = wins.Sum(j => j.ProfitKrw), grossLoss = -losses.Sum(j => j.ProfitKrw);
         double invested = trades.Sum(j => j.BuyPrice * j.Qty), realized = trades.Sum(j => j.ProfitKrw);
-        object Trade(JournalEntry? j) => j == null ? new { Name = "-", ProfitKrw = 0.0, ProfitRate = 0.0 } : new { j.Name, j.ProfitKrw, j.ProfitRate };
+        object BestWorst(JournalEntry? j) => j == null ? new { Name = "-", ProfitKrw = 0.0, ProfitRate = 0.0 } : new { j.Name, j.ProfitKrw, j.ProfitRate };
         var daily = trades.GroupBy(j => j.Time[..10]).Select(g =>
         {
             double inv = g.Sum(j => j.BuyPrice * j.Qty), profit = g.Sum(j => j.ProfitKrw);
@@ -383,7 +383,7 @@ public static class StubServer
             ProfitFactor = grossLoss > 0 ? Math.Round(grossWin / grossLoss, 2) : grossWin > 0 ? 99.99 : 0,
             AvgWin = wins.Count > 0 ? Math.Round(grossWin / wins.Count) : 0,
             AvgLoss = losses.Count > 0 ? Math.Round(-grossLoss / losses.Count) : 0,
-            BestTrade = Trade(wins.MaxBy(j => j.ProfitKrw)), WorstTrade = Trade(losses.MinBy(j => j.ProfitKrw)),
+            BestTrade = BestWorst(wins.MaxBy(j => j.ProfitKrw)), WorstTrade = BestWorst(losses.MinBy(j => j.ProfitKrw)),
             Journal = trades, DailyBreakdown = daily
         };
     }
