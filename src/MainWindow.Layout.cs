@@ -105,6 +105,11 @@ namespace KiwoomAutoTraderUI
             var chart = Add(new Grid { Margin = new Thickness(0, 4, 0, 4) }, ChartCanvas, ChartCrosshairV, ChartCrosshairH, ChartHoverTooltip);
             ListLogs.Height = 160;
             DockPanel.SetDock(ListLogs, System.Windows.Controls.Dock.Bottom);
+            foreach (var tf in new[] { BtnTf1m, BtnTf5m, BtnTf10m, BtnTf1d })
+            {
+                tf.Foreground = Hex("#E2E8F0");
+                tf.Background = Hex(tf == BtnTf5m ? "#0284C7" : "#1E293B");
+            }
             var centre = Add(new DockPanel { Margin = new Thickness(8, 0, 8, 0) },
                 Top(Stack(
                     Row(TxtSelectedName, Value(TxtSelectedCode), Value(TxtSelectedPrice), Value(TxtSelectedChange)),
@@ -181,8 +186,11 @@ namespace KiwoomAutoTraderUI
             Add(columns, left, centre, right);
 
             var root = new Grid();
-            root.Children.Add(Add(new DockPanel { Margin = new Thickness(8) }, Top(Stack(BannerUpdate, header, summary)), columns));
+            var main = Add(new DockPanel { Margin = new Thickness(8) }, Top(Stack(BannerUpdate, header, summary)), columns);
+            root.Children.Add(main);
             BuildOverlays(root);
+            // The sign-in (licence check) also keeps the keyboard off the main screen while it shows
+            ModalClientLogin.IsVisibleChanged += (_, _) => main.IsEnabled = !ModalClientLogin.IsVisible;
             Content = root;
         }
 
@@ -269,6 +277,7 @@ namespace KiwoomAutoTraderUI
             SliderMinPower.Minimum = 100;
             SliderMinPower.Value = 120;
             SliderMinPower.Width = 200;
+            SliderMinPower.IsEnabled = false;
             RadioOvernightSell.GroupName = RadioOvernightHold.GroupName = "OvernightUnanswered";
             Badge(BadgeDaemonProOnly, new TextBlock { Text = "PRO 전용" }).Background = Hex("#2E1065");
             BorderStandaloneDaemon.Child = Row(BadgeDaemonProOnly, Check(ChkEnableStandaloneDaemon, "앱을 완전히 종료해도 24시간 독립 데몬 엔진 유지"));
