@@ -77,6 +77,12 @@ namespace KiwoomAutoTraderUI
         private string[] _authServerCandidates = new[] { ServerBase, "http://203.0.113.10:9000", "http://localhost:9000" };
         private string _authServerBaseUrl = ServerBase;
 
+        // 비밀번호·세션 토큰은 설정된 서버, HTTPS 또는 이 PC로만 보낸다 (평문 HTTP 원격 폴백 금지)
+        private static bool IsTrustedBase(string url) =>
+            url.StartsWith(ServerBase, StringComparison.OrdinalIgnoreCase) ||
+            url.StartsWith("https://", StringComparison.OrdinalIgnoreCase) ||
+            (Uri.TryCreate(url, UriKind.Absolute, out var uri) && uri.IsLoopback);
+
         public ApiService()
         {
             _http = Shared;
@@ -504,6 +510,7 @@ namespace KiwoomAutoTraderUI
             var client = Shared;
             foreach (var url in _authServerCandidates)
             {
+                if (!IsTrustedBase(url)) continue;
                 try
                 {
                     var sw = System.Diagnostics.Stopwatch.StartNew();
@@ -527,6 +534,7 @@ namespace KiwoomAutoTraderUI
             string vaultSalt,
             int vaultKeyEpoch)
         {
+            if (!IsTrustedBase(_engineBaseUrl)) return false;
             try
             {
                 var client = Shared;
