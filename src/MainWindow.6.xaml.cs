@@ -345,7 +345,9 @@ namespace KiwoomAutoTraderUI
                 client.DefaultRequestHeaders.UserAgent.ParseAdd("Mozilla/5.0");
 
                 string downloadUrl = _remoteDownloadUrl;
-                if (string.IsNullOrEmpty(downloadUrl) || downloadUrl.Contains("github.com/example-owner/KiwoomAutoTrader/archive"))
+                // 평문 HTTP 주소는 가로채 바꿔치기할 수 있으므로 업데이트 파일은 HTTPS 로만 받는다
+                if (string.IsNullOrEmpty(downloadUrl) || downloadUrl.Contains("github.com/example-owner/KiwoomAutoTrader/archive")
+                    || !downloadUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 {
                     downloadUrl = "https://updates.autotrader.example/api/version/download";
                 }
@@ -414,13 +416,16 @@ exit
 
         private void CopyDirectoryPreserveUserFiles(string sourceDir, string targetDir)
         {
+            // 사용자 캐시 및 계좌 정보 디렉토리 (내 PC 설정 유지): 폴더도, 그 안의 파일도 건너뛴다
+            static bool IsUserDataPath(string relativePath) =>
+                relativePath.StartsWith("data", StringComparison.OrdinalIgnoreCase) ||
+                relativePath.StartsWith(@"python_engine\data", StringComparison.OrdinalIgnoreCase);
+
             // 폴더 구조 생성
             foreach (string dirPath in Directory.GetDirectories(sourceDir, "*", SearchOption.AllDirectories))
             {
                 string relativePath = Path.GetRelativePath(sourceDir, dirPath);
-                // 사용자 캐시 및 계좌 정보 디렉토리 스킵 (내 PC 설정 유지)
-                if (relativePath.StartsWith("data", StringComparison.OrdinalIgnoreCase) ||
-                    relativePath.StartsWith(@"python_engine\data", StringComparison.OrdinalIgnoreCase))
+                if (IsUserDataPath(relativePath))
                     continue;
 
                 Directory.CreateDirectory(Path.Combine(targetDir, relativePath));
@@ -431,8 +436,9 @@ exit
             {
                 string relativePath = Path.GetRelativePath(sourceDir, filePath);
 
-                // 사용자 민감 정보/계좌 상태 파일은 덮어쓰지 않음 (교차 오염 방지)
-                if (relativePath.EndsWith(".dat", StringComparison.OrdinalIgnoreCase) ||
+                // 사용자 민감 정보/계좌 상태 파일과 사용자 데이터 폴더 안의 파일은 덮어쓰지 않음 (교차 오염 방지)
+                if (IsUserDataPath(Path.GetDirectoryName(relativePath) ?? "") ||
+                    relativePath.EndsWith(".dat", StringComparison.OrdinalIgnoreCase) ||
                     relativePath.EndsWith(".enc", StringComparison.OrdinalIgnoreCase) ||
                     relativePath.Contains("account_state", StringComparison.OrdinalIgnoreCase))
                     continue;
