@@ -136,7 +136,7 @@ public partial class MainWindow : Window
         var list = new List<HogaRowVm>();
 
         // 매도 호가 5단계
-        var asks = ob.Asks?.OrderByDescending(a => a.Price).Take(5).ToList() ?? new List<OrderbookLevel>();
+        var asks = ob.Asks?.OrderBy(a => a.Price).Take(5).OrderByDescending(a => a.Price).ToList() ?? new List<OrderbookLevel>();
         // When the response carries no ask levels but a current price is known, five synthetic
         // asks are generated at +0.2% steps above it. Example: price 10,000 gives asks 10,100,
         // 10,080, 10,060, 10,040 and 10,020, with volumes 1,500 up to 7,500 nearest the price.
