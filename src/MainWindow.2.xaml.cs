@@ -303,9 +303,10 @@ public partial class MainWindow : Window
 
     private async Task LoadStockNewsAsync()
     {
-        // This reads _selectedCode when it runs, with no check after the await. A selection change
-        // during the fetch can show another stock's news.
-        var news = await _api.GetStockNewsAsync(_selectedCode);
+        // News that arrives after the selection has changed belongs to the old stock and is dropped.
+        string code = _selectedCode;
+        var news = await _api.GetStockNewsAsync(code);
+        if (code != _selectedCode) return;
         ListStockNews.ItemsSource = null;
         ListStockNews.ItemsSource = news;
     }

@@ -459,9 +459,11 @@ namespace KiwoomAutoTraderUI
         private async void TxtSearch_TextChanged(object sender, TextChangedEventArgs e)
         {
             string keyword = TxtSearch.Text.Trim();
-            // Each keystroke starts its own request with no cancellation, so a slower earlier
-            // reply can overwrite the results for a later keyword.
-            _currentWatchlist = await _api.GetWatchlistAsync(keyword);
+            // Each keystroke starts its own request; a reply for a keyword that is no longer in
+            // the box is dropped, so a slower earlier reply cannot overwrite a later one.
+            var results = await _api.GetWatchlistAsync(keyword);
+            if (keyword != TxtSearch.Text.Trim()) return;
+            _currentWatchlist = results;
             ApplyWatchlistSortAndFilter();
         }
 

@@ -16,7 +16,7 @@ namespace KiwoomAutoTraderUI
     {
         private void BtnExportCsv_Click(object sender, RoutedEventArgs e)
         {
-            if (_analyticsData == null || ((_analyticsData.Journal == null || _analyticsData.Journal.Count == 0) && (_analyticsData.DailyBreakdown == null || _analyticsData.DailyBreakdown.Count == 0)))
+            if (_analyticsData?.Journal == null || _analyticsData.Journal.Count == 0)
             {
                 MessageBox.Show("저장할 매매 내역이 없습니다.", "알림", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
