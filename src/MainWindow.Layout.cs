@@ -10,8 +10,8 @@ namespace KiwoomAutoTraderUI
     public partial class MainWindow : Window
     {
         /// <summary>
-        /// Puts the control fields of MainWindow.9.xaml.cs into the window: a root Grid whose first
-        /// child is the main screen.
+        /// Puts the control fields of MainWindow.Controls.xaml.cs into the window: a root Grid whose
+        /// first child is the main screen.
         /// </summary>
         private void BuildLayout()
         {
