@@ -313,7 +313,7 @@ public partial class MainWindow : Window
     // 📜 [v1.0.45 진화] 변경로그 모달 열기 핸들러
     private async void BtnOpenChangelog_Click(object sender, RoutedEventArgs e)
     {
-        TxtChangelogCurrentVer.Text = "현재 버전: v1.0.45";
+        TxtChangelogCurrentVer.Text = $"현재 버전: v{CURRENT_APP_VERSION}";
         ModalChangelog.Visibility = Visibility.Visible;
         await CheckAppUpdatesAndLoadChangelogsAsync();
     }

@@ -78,9 +78,9 @@ public partial class MainWindow : Window
             // 3. 관심 종목 리스트 갱신 (주기적 로드)
             _refreshTick++;
             // The watchlist is reloaded on an explicit full reload, on every 20th tick, or while
-            // the list holds one item or fewer. With a 3-second tick, 20 ticks is about once a
-            // minute. The Count <= 1 check keeps retrying until a real list arrives.
-            bool shouldReloadWatchlist = fullReload || (_refreshTick % 20 == 0) || _currentWatchlist.Count <= 1;
+            // the list holds one item or fewer. With a 1.5-second tick, 20 ticks is about every 30
+            // seconds. The Count <= 1 check keeps retrying until a real list arrives.
+            bool shouldReloadWatchlist = fullReload || (_refreshTick % WatchlistReloadEveryTicks == 0) || _currentWatchlist.Count <= 1;
             if (shouldReloadWatchlist)
             {
                 var watchlist = await _api.GetWatchlistAsync(TxtSearch.Text);

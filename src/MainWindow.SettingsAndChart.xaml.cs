@@ -261,7 +261,7 @@ namespace KiwoomAutoTraderUI
                     // before it, taken only within the visible window, so the line starts at the
                     // fifth visible candle.
                     var recent5 = displayCandles.Skip(i - 4).Take(5).ToList();
-                    double smaClose5 = recent5.Average(x_c => x_c.Close);
+                    double smaClose5 = recent5.Average(c => c.Close);
                     double yMa5 = priceHeight * (1 - (smaClose5 - minL) / range) + 10.0;
                     ma5Points.Add(new Point(xCenter, yMa5));
                 }
@@ -271,7 +271,7 @@ namespace KiwoomAutoTraderUI
                     // Same for the 20-period average; with fewer than 20 visible candles no points
                     // are added and the line is not drawn.
                     var recent20 = displayCandles.Skip(i - 19).Take(20).ToList();
-                    double smaClose20 = recent20.Average(x_c => x_c.Close);
+                    double smaClose20 = recent20.Average(c => c.Close);
                     double yMa20 = priceHeight * (1 - (smaClose20 - minL) / range) + 10.0;
                     ma20Points.Add(new Point(xCenter, yMa20));
                 }
@@ -354,7 +354,7 @@ namespace KiwoomAutoTraderUI
             double highPct = candle.Open > 0 ? ((candle.High - candle.Open) / basePrice * 100.0) : 0.0;
             double lowPct = candle.Open > 0 ? ((candle.Low - candle.Open) / basePrice * 100.0) : 0.0;
             // A reported non-zero ChangePct wins; otherwise the change is close against open.
-            double close2Pct = candle.ChangePct != 0 ? candle.ChangePct : (candle.Open > 0 ? ((candle.Close - candle.Open) / basePrice * 100.0) : 0.0);
+            double closePct = candle.ChangePct != 0 ? candle.ChangePct : (candle.Open > 0 ? ((candle.Close - candle.Open) / basePrice * 100.0) : 0.0);
 
             TxtTooltipOpen.Text = $"{candle.Open:N0}원";
             TxtTooltipOpen.Foreground = Brushes.White;
@@ -366,18 +366,18 @@ namespace KiwoomAutoTraderUI
             TxtTooltipLow.Foreground = lowPct >= 0 ? new SolidColorBrush((Color)ColorConverter.ConvertFromString("#EF4444")) : new SolidColorBrush((Color)ColorConverter.ConvertFromString("#3B82F6"));
 
             // A candle with zero volume and open equal to close is labelled as a trading halt.
-            string close2Str = (candle.Volume != 0 || candle.Open != candle.Close) 
-                ? $" ({(close2Pct >= 0 ? "+" : "")}{close2Pct:F2}%)" 
+            string closeText = (candle.Volume != 0 || candle.Open != candle.Close) 
+                ? $" ({(closePct >= 0 ? "+" : "")}{closePct:F2}%)" 
                 : " (거래정지 0.00%)";
-            TxtTooltipClose.Text = $"{candle.Close:N0}{close2Str}";
-            TxtTooltipClose.Foreground = close2Pct >= 0 ? new SolidColorBrush((Color)ColorConverter.ConvertFromString("#EF4444")) : new SolidColorBrush((Color)ColorConverter.ConvertFromString("#3B82F6"));
+            TxtTooltipClose.Text = $"{candle.Close:N0}{closeText}";
+            TxtTooltipClose.Foreground = closePct >= 0 ? new SolidColorBrush((Color)ColorConverter.ConvertFromString("#EF4444")) : new SolidColorBrush((Color)ColorConverter.ConvertFromString("#3B82F6"));
 
             TxtTooltipVolume.Text = FormatVolumeUnits(candle.Volume);
 
             // Without a reported trading value, close times volume is used as an estimate,
             // truncated to whole units.
-            long tValue = candle.TradingValue > 0 ? candle.TradingValue : (long)(candle.Close * candle.Volume);
-            TxtTooltipValue.Text = FormatTradingValueUnits(tValue);
+            long tradingValue = candle.TradingValue > 0 ? candle.TradingValue : (long)(candle.Close * candle.Volume);
+            TxtTooltipValue.Text = FormatTradingValueUnits(tradingValue);
 
             double offsetX = lineX + 16;
             // Flips the tooltip to the left of the crosshair when a 200 px box would run past the

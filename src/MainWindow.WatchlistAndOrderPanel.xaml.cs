@@ -223,8 +223,8 @@ namespace KiwoomAutoTraderUI
                 var cacheKey = _selectedCode + "_" + tf;
                 if (_uiCandleCache.TryGetValue(cacheKey, out var cached))
                 {
-                    var diff = (DateTime.Now - cached.UpdatedAt).TotalSeconds;
-                    if (diff < 120)
+                    var ageSeconds = (DateTime.Now - cached.UpdatedAt).TotalSeconds;
+                    if (ageSeconds < 120)
                     {
                         DrawCandlestickChart(cached.Candles);
                     }
@@ -422,7 +422,7 @@ namespace KiwoomAutoTraderUI
         private double ParsePrice(string text)
         {
             if (string.IsNullOrEmpty(text)) return 0;
-            string clean = System.Text.RegularExpressions.Regex.Replace(text, @"[^\d.]", "");
+            string clean = Regex.Replace(text, @"[^\d.]", "");
             double.TryParse(clean, out double val);
             return val;
         }
