@@ -11,7 +11,7 @@ namespace KiwoomAutoTraderUI;
 
 public partial class MainWindow : Window
 {
-    // 🔴 수동 매수 실행 핸들러 (v1.0.45)
+    // 🔴 수동 매수 실행 핸들러
     private async void BtnManualBuy_Click(object sender, RoutedEventArgs e)
     {
         if (!int.TryParse(TxtOrderQty.Text, out int qty) || qty <= 0)
@@ -33,7 +33,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // 🔵 수동 매도 실행 핸들러 (v1.0.45)
+    // 🔵 수동 매도 실행 핸들러
     private async void BtnManualSell_Click(object sender, RoutedEventArgs e)
     {
         if (!int.TryParse(TxtSellQty.Text, out int qty) || qty <= 0)
@@ -73,7 +73,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // ⚡ 일괄 즉시 시장가 전량 매도 핸들러 (v1.0.45)
+    // ⚡ 일괄 즉시 시장가 전량 매도 핸들러
     private async void BtnSellAll_Click(object sender, RoutedEventArgs e)
     {
         var myHold = _currentHoldings?.FirstOrDefault(h => h.Code == _selectedCode);
@@ -104,7 +104,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // 🔴 호가창 로우 마우스 클릭 시 가격 선택 파싱 (v1.0.45)
+    // 🔴 호가창 로우 마우스 클릭 시 가격 선택 파싱
     private void HogaRow_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
     {
         if (sender is FrameworkElement fe)
@@ -123,7 +123,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // 📊 실시간 10단계 호가창 카드 리빌드 (v1.0.45)
+    // 📊 실시간 10단계 호가창 카드 리빌드
     private void UpdateHogaOrderBook(OrderbookResponse? ob, double currentPrice)
     {
         // The order book is rebuilt only when a response exists and the list control has been
@@ -310,7 +310,7 @@ public partial class MainWindow : Window
         }
     }
 
-    // 📜 [v1.0.45 진화] 변경로그 모달 열기 핸들러
+    // 📜 변경로그 모달 열기 핸들러
     private async void BtnOpenChangelog_Click(object sender, RoutedEventArgs e)
     {
         TxtChangelogCurrentVer.Text = $"현재 버전: v{CURRENT_APP_VERSION}";
@@ -318,14 +318,14 @@ public partial class MainWindow : Window
         await CheckAppUpdatesAndLoadChangelogsAsync();
     }
 
-    // 📜 [v1.0.45 진화] 변경로그 모달 닫기 핸들러
+    // 📜 변경로그 모달 닫기 핸들러
     private void BtnCloseChangelog_Click(object sender, RoutedEventArgs e)
     {
         ModalChangelog.Visibility = Visibility.Collapsed;
     }
 
     // ==========================================
-    // 📈 [v1.0.45] 매매일지 & 통계 분석 모달 핸들러
+    // 📈 매매일지 & 통계 분석 모달 핸들러
     // ==========================================
     private async void BtnOpenAnalytics_Click(object sender, RoutedEventArgs e)
     {
