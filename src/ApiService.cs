@@ -507,13 +507,14 @@ namespace KiwoomAutoTraderUI
 
         public async Task<(bool Reachable, long LatencyMs)> CheckAuthServerHealthAsync()
         {
+            var client = Shared;
             foreach (var url in _authServerCandidates)
             {
                 if (!IsTrustedBase(url)) continue;
                 try
                 {
                     var sw = System.Diagnostics.Stopwatch.StartNew();
-                    var resp = await Shared.GetAsync($"{url}/api/health");
+                    var resp = await client.GetAsync($"{url}/api/health");
                     sw.Stop();
                     if (resp.IsSuccessStatusCode)
                     {
@@ -536,6 +537,7 @@ namespace KiwoomAutoTraderUI
             if (!IsTrustedBase(_engineBaseUrl)) return false;
             try
             {
+                var client = Shared;
                 var body = new StringContent(
                     JsonSerializer.Serialize(new
                     {
@@ -547,7 +549,7 @@ namespace KiwoomAutoTraderUI
                     }),
                     Encoding.UTF8,
                     "application/json");
-                var response = await Shared.PostAsync($"{_engineBaseUrl}/session", body);
+                var response = await client.PostAsync($"{_engineBaseUrl}/session", body);
                 return response.IsSuccessStatusCode;
             }
             catch { return false; }
@@ -569,8 +571,9 @@ namespace KiwoomAutoTraderUI
         {
             try
             {
+                var client = Shared;
                 var content = new StringContent(JsonSerializer.Serialize(new { username, password, device_name = string.IsNullOrEmpty(deviceName) ? Environment.MachineName : deviceName, force_takeover = forceTakeover }), Encoding.UTF8, "application/json");
-                var response = await Shared.PostAsync($"{_authServerBaseUrl}/api/auth/login", content);
+                var response = await client.PostAsync($"{_authServerBaseUrl}/api/auth/login", content);
                 var resStr = await response.Content.ReadAsStringAsync();
                 var parsed = JsonSerializer.Deserialize<AuthResponse>(resStr, _jsonOptions);
                 return parsed ?? new AuthResponse { Success = false, Message = "인증 서버 응답 처리 실패" };
@@ -585,8 +588,9 @@ namespace KiwoomAutoTraderUI
         {
             try
             {
+                var client = Shared;
                 var content = new StringContent(JsonSerializer.Serialize(new { username, session_token = sessionToken, device_name = Environment.MachineName }), Encoding.UTF8, "application/json");
-                var response = await Shared.PostAsync($"{_authServerBaseUrl}/api/auth/heartbeat", content);
+                var response = await client.PostAsync($"{_authServerBaseUrl}/api/auth/heartbeat", content);
                 var resStr = await response.Content.ReadAsStringAsync();
                 return JsonSerializer.Deserialize<HeartbeatResponse>(resStr, _jsonOptions) ?? new HeartbeatResponse();
             }
@@ -600,8 +604,9 @@ namespace KiwoomAutoTraderUI
         {
             try
             {
+                var client = Shared;
                 var content = new StringContent(JsonSerializer.Serialize(new { username, session_token = sessionToken }), Encoding.UTF8, "application/json");
-                await Shared.PostAsync($"{_authServerBaseUrl}/api/auth/logout", content);
+                await client.PostAsync($"{_authServerBaseUrl}/api/auth/logout", content);
             }
             catch { }
         }
@@ -610,7 +615,8 @@ namespace KiwoomAutoTraderUI
         {
             try
             {
-                var response = await Shared.GetAsync($"{_authServerBaseUrl}/api/auth/check-username?username={Uri.EscapeDataString(username)}");
+                var client = Shared;
+                var response = await client.GetAsync($"{_authServerBaseUrl}/api/auth/check-username?username={Uri.EscapeDataString(username)}");
                 var resStr = await response.Content.ReadAsStringAsync();
                 using var doc = JsonDocument.Parse(resStr);
                 bool isAvailable = doc.RootElement.TryGetProperty("available", out var availEl) && availEl.GetBoolean();
@@ -627,8 +633,9 @@ namespace KiwoomAutoTraderUI
         {
             try
             {
+                var client = Shared;
                 var content = new StringContent(JsonSerializer.Serialize(new { username, password, name }), Encoding.UTF8, "application/json");
-                var response = await Shared.PostAsync($"{_authServerBaseUrl}/api/auth/register", content);
+                var response = await client.PostAsync($"{_authServerBaseUrl}/api/auth/register", content);
                 var resStr = await response.Content.ReadAsStringAsync();
                 var parsed = JsonSerializer.Deserialize<AuthResponse>(resStr, _jsonOptions);
                 return parsed ?? new AuthResponse { Success = false, Message = "회원가입 응답 처리 실패" };
